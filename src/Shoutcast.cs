@@ -110,10 +110,9 @@ namespace Shoutcast
         }
 
         /// <summary>
-        /// The worker runs twice with different jobs: the first run, started from CF_pluginShow,
-        /// loads favourites and the last played station; any later run fills the popular and full
-        /// genre lists instead. The flag is cleared only after the first load succeeds in reaching
-        /// that line.
+        /// bw1_DoWork runs twice with different jobs: the first run, called directly from
+        /// CF_pluginShow before tuning, loads favourites and the last played station; the later
+        /// run, on the worker, fills the popular and full genre lists instead.
         /// </summary>
         private void bw1_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
@@ -130,6 +129,48 @@ namespace Shoutcast
         }
 
         #endregion
+
+        /// <summary>
+        /// Called first by the host after it creates the plugin
+        /// </summary>
+        /// <param name="mForm">the host</param>
+        public override void CF_pluginInit(ICFMain mForm)
+        {
+            try
+            {
+                MainForm = mForm;
+
+                // The user configuration is created from the default on the first start.
+                if (!File.Exists(ConfigurationFile))
+                {
+                    Directory.CreateDirectory(CFTools.AppDataPath + "\\Plugins\\" + PluginName);
+                    File.WriteAllText(ConfigurationFile, CF_pluginDefaultConfig());
+                }
+                pluginConfig = new ConfigReader(ConfigurationFile);
+                pluginLang = new LanguageReader(CFTools.StartupPath + "\\" + PluginPathLanguages + pluginConfig.ReadField("/APPCONFIG/APPLANG") + ".xml");
+                pluginSkinReader = new SkinReader(CFTools.StartupPath + "\\" + PluginPathSkins + pluginConfig.ReadField("/APPCONFIG/SKIN") + "\\skin.xml");
+
+                CF_localskinsetup();
+                myViz = new CFVis();
+
+                CF_events.audioStreamDataChange += new EventHandler<CFTagInformation>(CF_events_audioStreamDataChange);
+                CF_events.connectionLost += new EventHandler(CF_events_connectionLost);
+                CF_events.connectionEstablished += new EventHandler(CF_events_connectionEstablished);
+                this.CF_Event_powerModeChanged += new Microsoft.Win32.PowerModeChangedEventHandler(Shoutcast_CF_Event_powerModeChanged);
+                this.KeyDown += new KeyEventHandler(Shoutcast_KeyDown);
+                this.VisibleChanged += new EventHandler(Shoutcast_VisibleChanged);
+                bw1.DoWork += new System.ComponentModel.DoWorkEventHandler(bw1_DoWork);
+                viztime.Elapsed += new System.Timers.ElapsedEventHandler(viztime_Elapsed);
+                pictureBoxSpectrum.MouseClick += new MouseEventHandler(pictureBoxSpectrum_MouseClick);
+                pictureBoxSpectrum.MouseDoubleClick += new MouseEventHandler(pictureBoxSpectrum_MouseDoubleClick);
+                StationList.LinkedItemClick += new EventHandler<LinkedItemArgs>(StationList_LinkedItemClick);
+                myViz.Click += new EventHandler(myViz_Click);
+
+                LoadSettings();
+                WriteLog("CF_pluginInit");
+            }
+            catch (Exception e) { CFTools.writeError(e.Message, e.StackTrace); }
+        }
 
         /// <summary>
 		/// Initialize the plugin
@@ -259,16 +300,16 @@ namespace Shoutcast
                             Shoutcast_IsPlaying = true;
                             isVisible = true;
 
-                            // The first show plays whatever currentStationID holds at that moment;
-                            // favourites and the last played station are read by the worker
-                            // started below, so the order of these calls decides which station ID
-                            // is used.
+                            // The worker's first job reads favourites and the last played station
+                            // before the first show tunes it; its second run, on the worker, fills
+                            // the genre lists.
+                            bw1_DoWork(bw1, null);
                             PlayCurrentStation();
                             displayTimer.Start();
 
                             bw1.RunWorkerAsync();
                             // isLoaded also gates the selection of the last played favourite in
-                            // LoadFavorites, so it is set only after the worker has been started.
+                            // LoadFavorites, so it is set only after the favourites are loaded.
                             isLoaded = true;
 
                             viztime.Enabled = true;
@@ -641,6 +682,7 @@ namespace Shoutcast
 
         private void VIZ_Click()
         {
+            pictureBoxSpectrum_MouseClick(this, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
         }
 
         private void Pageup_Click()
@@ -714,10 +756,12 @@ namespace Shoutcast
 
                 case 1:
                     LoadFavorites();
+                    currentView = 0;
                     break;
 
                 case 2:
                     LoadFavorites();
+                    currentView = 0;
                     break;
 
                 case 3:
@@ -1081,9 +1125,10 @@ namespace Shoutcast
                 XmlNode node = xDoc.SelectSingleNode("/APPCONFIG/FAVORITE[@ID='" + itemid + "']");
                 xDoc.DocumentElement.RemoveChild(node);
                 xDoc.Save(ConfigurationFile);
-                // After deleting, playback moves to the first row of the favourites table as it
-                // was loaded before the delete; if that row was the deleted one, its station is
-                // what gets played and saved.
+                // After deleting, playback moves to the first remaining favourite, which is
+                // played and saved as last played with its own ID.
+                LoadFavorites();
+                itemid = FavoriteDataSet.Tables["Favorites"].Rows[0]["ID"].ToString();
                 currentStationName = FavoriteDataSet.Tables["Favorites"].Rows[0]["StationName"].ToString();
                 currentStationID = FavoriteDataSet.Tables["Favorites"].Rows[0]["StationID"].ToString();
                 currentArtist = FavoriteDataSet.Tables["Favorites"].Rows[0]["Artist"].ToString();
@@ -1093,7 +1138,6 @@ namespace Shoutcast
                 currentGenre = FavoriteDataSet.Tables["Favorites"].Rows[0]["Genre"].ToString();
                 setLastStation();
                 PlayCurrentStation();
-                LoadFavorites();
                 updateStationInfo(this.CF_getTagInformationStream(currentChannel));
                 StationList.SelectedItems.Clear();
                 StationList.SelectedItems.Add(0);
