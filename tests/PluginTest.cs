@@ -31,6 +31,7 @@ namespace Tests
         protected Host.MainWindow host;
         protected StringWriter output = new StringWriter();
         private TextWriter stdout = Console.Out;
+        private static List<System.Windows.Forms.Timer> answers = new List<System.Windows.Forms.Timer>();
 
         static PluginTest()
         {
@@ -69,6 +70,8 @@ namespace Tests
 
         public void Dispose()
         {
+            answers.ForEach(timer => timer.Stop());
+            answers.Clear();
             plugin.CF_pluginPause();
             host.Dispose();
             Console.SetOut(stdout);
@@ -94,24 +97,29 @@ namespace Tests
         }
 
         /// <summary>
-        /// Answers the modal windows as they open, one step a window.
+        /// Answers the modal windows as they open, one step a window; each step has its own timer,
+        /// since a timer does not tick again while its step waits in a window it opened.
         /// </summary>
         protected static void Answer(params Action<Form>[] steps)
         {
-            Queue<Action<Form>> queue = new Queue<Action<Form>>(steps);
-            Form last = null;
+            Answer(null, steps, 0);
+        }
+
+        private static void Answer(Form last, Action<Form>[] steps, int step)
+        {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            answers.Add(timer);
             timer.Interval = 100;
             timer.Tick += delegate
             {
                 Form top = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal && form.Visible);
-                if (top == null || top == last || queue.Count == 0)
+                if (top == null || top == last)
                     return;
-                last = top;
-                Action<Form> step = queue.Dequeue();
-                if (queue.Count == 0)
-                    timer.Stop();
-                step(top);
+                timer.Stop();
+                answers.Remove(timer);
+                if (step + 1 < steps.Length)
+                    Answer(top, steps, step + 1);
+                steps[step](top);
             };
             timer.Start();
         }
@@ -138,6 +146,7 @@ namespace Tests
 
         protected void Tap(int row)
         {
+            List.TopIndex = row;
             Rectangle item = List.GetItemRectangle(row);
             Raise(List, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, item.X + 2, item.Y + 2, 0));
         }

@@ -31,11 +31,12 @@ namespace centrafuse.Plugins.CFControls
         public CFAdvancedList()
         {
             rows.Dock = DockStyle.Fill;
+            rows.Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 14);
             rows.MouseClick += new MouseEventHandler(rows_MouseClick);
             Controls.Add(rows);
         }
 
-        public override void Refresh()
+        public new void Refresh()
         {
             rows.Items.Clear();
             foreach (DataRowView row in DataBinding.List)
