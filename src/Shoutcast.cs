@@ -241,6 +241,9 @@ namespace Shoutcast
                 // stopped on pause or when the connection is lost.
                 displayTimer.Interval = 1000;
                 displayTimer.Tick += new EventHandler(displayTimer_Tick);
+                // The spectrum timer raises its ticks on the UI thread, where the spectrum box is
+                // drawn.
+                viztime.SynchronizingObject = this;
 
                 WriteLog("CF_localskinsetup");
             }
@@ -828,6 +831,7 @@ namespace Shoutcast
                     // DTDs referenced by the remote XML.
                     xDoc.XmlResolver = null;
                     xDoc.Load(ReceiveStream);
+                    myWebResponse.Close();
                     XmlNode xStations = xDoc.DocumentElement;
 
                     XmlNodeList StationsList = xStations.ChildNodes;
@@ -1067,6 +1071,7 @@ namespace Shoutcast
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.XmlResolver = null;
                     xDoc.Load(ReceiveStream);
+                    myWebResponse.Close();
                     XmlNode xGenres = xDoc.DocumentElement;
                     XmlNodeList GenreList = xGenres.ChildNodes;
                     int GenreCounts = GenreList.Count;
@@ -1241,6 +1246,7 @@ namespace Shoutcast
                             {
                                 Graphics graphics = Graphics.FromHwnd(pbLabel.Handle);
                                 graphics.Clear(Color.Black);
+                                graphics.Dispose();
                             }
                         }
                         break;
@@ -1300,11 +1306,12 @@ namespace Shoutcast
         }
 
         /// <summary>
-        /// Runs on the System.Timers thread, not the UI thread. specIdx picks the drawing: 0–15 are
-        /// BASS spectrum styles and 16 shows the static title image.
+        /// Runs on the UI thread through the timer's SynchronizingObject. specIdx picks the drawing:
+        /// 0–15 are BASS spectrum styles and 16 shows the static title image.
         /// </summary>
         private void DrawSpectrum()
         {
+            Image oldImage = pictureBoxSpectrum.Image;
             switch (specIdx)
             {
                 case 0:
@@ -1381,9 +1388,14 @@ namespace Shoutcast
                     pictureBoxSpectrum.Image = _vis.CreateWaveForm(currentChannel, pictureBoxSpectrum.Width, pictureBoxSpectrum.Height, Color.Green, Color.Red, Color.Gray, Color.Black, 1, true, false, true);
                     break;
                 case 16:
-                    pictureBoxSpectrum.Image = CFTools.ImageFromFile(imgPath + "title.png");
+                    // The title image is loaded once; a click clears the box before a style change.
+                    if (pictureBoxSpectrum.Image == null)
+                        pictureBoxSpectrum.Image = CFTools.ImageFromFile(imgPath + "title.png");
                     break;
             }
+            // The image a tick replaces is released.
+            if (oldImage != null && oldImage != pictureBoxSpectrum.Image)
+                oldImage.Dispose();
 
             // In full-size mode the track title is drawn onto the label strip every tick.
             if (isBig)
@@ -1391,7 +1403,11 @@ namespace Shoutcast
                 Graphics g = Graphics.FromHwnd(pbLabel.Handle);
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 System.Drawing.Font f = new Font("Arial", 20F);
-                g.DrawString(MainTitleText, f, new SolidBrush(Color.Gold), 0, 0);
+                SolidBrush b = new SolidBrush(Color.Gold);
+                g.DrawString(MainTitleText, f, b, 0, 0);
+                b.Dispose();
+                f.Dispose();
+                g.Dispose();
             }
         }
 

@@ -187,6 +187,10 @@ namespace Tests
             Assert.Equal("204", LastPlayed("StationID"));
             Assert.Equal(1, Count(Tune + "204 2"));
             Assert.Equal(new[] { "Smooth Jazz Lounge" }, Rows());
+
+            Answer(Reply(DialogResult.OK));
+            Command("SC.FAV");
+            Assert.Empty(Favorites());
         }
 
         [Fact]

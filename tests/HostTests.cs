@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using centrafuse.Plugins;
 using Xunit;
@@ -71,11 +72,30 @@ namespace Tests
         {
             Start();
             Show();
+            Assert.True(Pump(() => Spectrum.Image != null));
+            Image title = Spectrum.Image;
+            DateTime ticks = DateTime.Now.AddMilliseconds(500);
+            Pump(() => DateTime.Now > ticks);
+            Assert.Same(title, Spectrum.Image);
 
             Raise(Spectrum, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
             Assert.True(Pump(() => Drawn().ToArgb() == Color.Lime.ToArgb()));
             Raise(Spectrum, "OnMouseClick", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
             Assert.True(Pump(() => Drawn().ToArgb() == Color.Black.ToArgb()));
+
+            // The voice print (style 14) draws on the box's handle, which only the UI thread may use.
+            Control.CheckForIllegalCrossThreadCalls = true;
+            try
+            {
+                Raise(Spectrum, "OnMouseClick", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+                Raise(Spectrum, "OnMouseClick", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+                FieldInfo voicePrint = typeof(Shoutcast.Shoutcast).GetField("voicePrintIdx", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.True(Pump(() => (int)voicePrint.GetValue(plugin) > 0));
+            }
+            finally
+            {
+                Control.CheckForIllegalCrossThreadCalls = false;
+            }
 
             Raise(Spectrum, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 5, 5, 0));
             Assert.Equal(new Rectangle(0, 0, 800, 440), plugin.Bounds);
