@@ -106,7 +106,7 @@ namespace Shoutcast
                 string resultText;
                 // Here value carries the row index, used to seed the keyboard with the row's
                 // current text. Only an OK result changes anything.
-                if (CF_systemDisplayDialog(CF_Dialogs.KeyBoard, pluginLang.ReadField("/APPLANG/SETUP/DISPLAYNAME"), ButtonValue[(int) value], (string) null, out resultValue, out resultText, out resultTag, (centrafuse.Plugins.CFControls.CFListViewItem[]) null, true, true, true, true, false, false, 1) == DialogResult.OK)
+                if (CF_systemDisplayDialog(CF_Dialogs.KeyBoard, pluginLang.ReadField("/APPLANG/SETUP/DISPLAYNAME"), ButtonValue[(int) value], null, out resultValue, out resultText, out resultTag, null, true, true, true, true, false, false, 1) == DialogResult.OK)
                 {
                     // The language file is written before the button text, so if the write throws,
                     // the shown value stays unchanged.

@@ -426,7 +426,7 @@ namespace Shoutcast
             if (command.ToUpper() == "VISTEXT")
                 pData = MainTitleText;
 
-            switch (command.ToString())
+            switch (command)
             {
                 case "Centrafuse.Main.Title":
                     pData = MainTitleText; break;
@@ -704,7 +704,7 @@ namespace Shoutcast
             // The genre list shares the one binding source with every other view; currentView is
             // what tells the click handler which columns the bound rows have.
             StationBindingSource.DataSource = GenreDataSet;
-            StationBindingSource.DataMember = GenreDataSet.Tables["Genre"].TableName.ToString();
+            StationBindingSource.DataMember = GenreDataSet.Tables["Genre"].TableName;
             StationList.DataBinding = StationBindingSource;
             StationList.Refresh();
             currentView = 1;
@@ -737,7 +737,7 @@ namespace Shoutcast
         {
             StationList.TemplateFile = xmlPath + "GenreList.xml";
             StationBindingSource.DataSource = PopularDataSet;
-            StationBindingSource.DataMember = PopularDataSet.Tables["Popular"].TableName.ToString();
+            StationBindingSource.DataMember = PopularDataSet.Tables["Popular"].TableName;
             StationList.DataBinding = StationBindingSource;
             StationList.Refresh();
             currentView = 2;
@@ -848,21 +848,21 @@ namespace Shoutcast
                             // "name", "mt", "br", "ct" or "genre" attribute throws on .Value and
                             // the catch below abandons the whole list, so no partial results are
                             // shown.
-                            if (StationsList.Item(Count).Attributes["id"].Value.ToString() != null)
+                            if (StationsList.Item(Count).Attributes["id"].Value != null)
                             {
                                 StationRow = StationDataSet.Tables["Stations"].NewRow();
-                                StationRow["StationID"] = StationsList.Item(Count).Attributes["id"].Value.ToString();
-                                StationRow["StationName"] = StationsList.Item(Count).Attributes["name"].Value.ToString();
-                                StationRow["MimeType"] = StationsList.Item(Count).Attributes["mt"].Value.ToString();
-                                StationRow["BitRate"] = StationsList.Item(Count).Attributes["br"].Value.ToString();
-                                StationRow["Title"] = StationsList.Item(Count).Attributes["ct"].Value.ToString();
-                                StationRow["Genre"] = StationsList.Item(Count).Attributes["genre"].Value.ToString();
+                                StationRow["StationID"] = StationsList.Item(Count).Attributes["id"].Value;
+                                StationRow["StationName"] = StationsList.Item(Count).Attributes["name"].Value;
+                                StationRow["MimeType"] = StationsList.Item(Count).Attributes["mt"].Value;
+                                StationRow["BitRate"] = StationsList.Item(Count).Attributes["br"].Value;
+                                StationRow["Title"] = StationsList.Item(Count).Attributes["ct"].Value;
+                                StationRow["Genre"] = StationsList.Item(Count).Attributes["genre"].Value;
                                 StationDataSet.Tables["Stations"].Rows.Add(StationRow);
                             }
                          }
                      }
                     StationBindingSource.DataSource = StationDataSet;
-                    StationBindingSource.DataMember = StationDataSet.Tables["Stations"].TableName.ToString();
+                    StationBindingSource.DataMember = StationDataSet.Tables["Stations"].TableName;
                     StationList.DataBinding = StationBindingSource;
                     StationList.Refresh();
                 }
@@ -1044,7 +1044,7 @@ namespace Shoutcast
                     FavoriteDataSet.Tables["Favorites"].Rows.Add(FavoriteRow);
                 }
                 StationBindingSource.DataSource = FavoriteDataSet;
-                StationBindingSource.DataMember = FavoriteDataSet.Tables["Favorites"].TableName.ToString();
+                StationBindingSource.DataMember = FavoriteDataSet.Tables["Favorites"].TableName;
                 StationList.DataBinding = StationBindingSource;
                 // The last played row is selected only during the first load; later reloads keep
                 // whatever selection the caller sets.
@@ -1082,10 +1082,10 @@ namespace Shoutcast
                         // load at that point, keeping rows already added.
                         for (int Count = 1; Count < GenreList.Count; Count++)
                         {
-                            if (GenreList.Item(Count).Attributes["name"].Value.ToString() != null)
+                            if (GenreList.Item(Count).Attributes["name"].Value != null)
                             {
                                 GenreRow = GenreDataSet.Tables["Genre"].NewRow();
-                                GenreRow["GenreName"] = GenreList.Item(Count).Attributes["name"].Value.ToString();
+                                GenreRow["GenreName"] = GenreList.Item(Count).Attributes["name"].Value;
                                 GenreDataSet.Tables["Genre"].Rows.Add(GenreRow);
                             }
                         }
@@ -1112,7 +1112,7 @@ namespace Shoutcast
                 for (int Count = 0; Count < PopularList.Length; Count++)
                 {
                     PopularRow = PopularDataSet.Tables["Popular"].NewRow();
-                    PopularRow["GenreName"] = PopularList[Count].ToString();
+                    PopularRow["GenreName"] = PopularList[Count];
                     PopularDataSet.Tables["Popular"].Rows.Add(PopularRow);
                 }
             }
