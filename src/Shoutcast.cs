@@ -835,8 +835,7 @@ namespace Shoutcast
                     XmlNode xStations = xDoc.DocumentElement;
 
                     XmlNodeList StationsList = xStations.ChildNodes;
-                    int StationsCount = StationsList.Count;
-                    if (StationsCount > 0 )
+                    if (StationsList.Count > 0 )
                     {
                         // Index 0 is skipped because the first child of the directory response is
                         // not a station row; starting at 1 keeps only station entries. An empty
@@ -888,8 +887,6 @@ namespace Shoutcast
 
                 XmlNodeList LastPlayed = xDoc.GetElementsByTagName("LASTPLAYED");
                 LastPlayed[0].Attributes["ID"].Value = itemid;
-                // StationName is written twice; the second write has no further effect.
-                LastPlayed[0].Attributes["StationName"].Value = currentStationName;
                 LastPlayed[0].Attributes["StationName"].Value = currentStationName;
                 LastPlayed[0].Attributes["StationID"].Value = currentStationID;
                 LastPlayed[0].Attributes["Artist"].Value = currentArtist;
@@ -1065,7 +1062,6 @@ namespace Shoutcast
                     string url = "http://yp.shoutcast.com/sbin/newxml.phtml";
                     WebRequest myWebRequest = WebRequest.Create(url);
                     WebResponse myWebResponse = myWebRequest.GetResponse();
-                    StringBuilder data = new StringBuilder("");
                     Stream ReceiveStream = myWebResponse.GetResponseStream();
    
                     XmlDocument xDoc = new XmlDocument();
@@ -1074,8 +1070,7 @@ namespace Shoutcast
                     myWebResponse.Close();
                     XmlNode xGenres = xDoc.DocumentElement;
                     XmlNodeList GenreList = xGenres.ChildNodes;
-                    int GenreCounts = GenreList.Count;
-                    if (GenreCounts > 0 )
+                    if (GenreList.Count > 0 )
                     {
                         // As with stations, the first child is skipped and only later nodes are
                         // taken as genres; a node without a "name" attribute throws and stops the
